@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using Serilog;
 using Tordedex.Helpers;
+using Tordedex.Models;
 using Tordedex.Services;
 using Tordedex.Transcription;
 
@@ -829,7 +830,7 @@ public class RecordingController : IHotkeyCallback
                 // The cloud service is called through its own overload so the test-mode flag
                 // reaches it.
                 if (_transcription is CloudTranscriptionService cloudService)
-                    result = await cloudService.TranscribeAsync(wav, effectiveLanguage, CancellationToken.None, testMode: IsTestMode);
+                    result = await cloudService.TranscribeAsync(wav, effectiveLanguage, CancellationToken.None, isOnboarding: IsTestMode);
                 else
                     result = await _transcription.TranscribeAsync(wav, effectiveLanguage);
             }
@@ -1105,11 +1106,11 @@ public class RecordingController : IHotkeyCallback
                 _metrics?.Record(new MetricEntry(
                     DateTime.UtcNow, recordingDuration,
                     t_transcribeMs, t_formatMs, (int)pipelineSw.ElapsedMilliseconds,
-                    result.Provider, success: true,
-                    translationAttempted: translationSucceeded,
-                    detectedLanguage: detectedLanguage,
-                    outputLanguage: translationAttempted ? effectiveOutputLanguage : null,
-                    translationProvider: translationSucceeded ? result.Provider : null));
+                    result.Provider, Success: true,
+                    Translated: translationSucceeded,
+                    SourceLanguage: detectedLanguage,
+                    TargetLanguage: translationAttempted ? effectiveOutputLanguage : null,
+                    TranslateEngine: translationSucceeded ? result.Provider : null));
             }
             // Successful insert clears the persistent mic-error flag.
             if (_settings.MicrophoneError)
@@ -1129,7 +1130,7 @@ public class RecordingController : IHotkeyCallback
                 _metrics?.Record(new MetricEntry(
                     DateTime.UtcNow, recordingDuration,
                     t_transcribeMs, t_formatMs, (int)pipelineSw.ElapsedMilliseconds,
-                    result?.Provider ?? "none", success: false));
+                    result?.Provider ?? "none", Success: false));
             }
             // Transcription/network failure — audio was saved, user can hit Retry from the
             // history UI once the provider is reachable. Use OnRetryableError when the host

@@ -34,8 +34,8 @@ public static class BakedConfig
 
     private static readonly string? _apiKey = null;
 
-    // Baked default: points the released build at the production proxy.
-    private static readonly string? _proxyUrl = "https://api.voiceproxy.example";
+    // Null so .env PROXY_URL can point local dev at a proxy; releases fall to DefaultProxyUrl.
+    private static readonly string? _proxyUrl = null;
     /// <summary>
     /// Because this is non-null, the .env TORDEDEX_APP_TOKEN entry is never consulted while it
     /// stays set.

@@ -1,6 +1,6 @@
 namespace Tordedex.Services;
 
-public enum LicenseTier { Trial, Pro, Lifetime, Expired, Cancelled }
+public enum LicenseTier { Trial, Pro, Lifetime, Expired, Cancelled, Free, Local }
 
 public enum BillingPeriod { None, Monthly, Annual }
 

@@ -4,6 +4,8 @@ using System.Text.Json.Serialization;
 
 namespace Tordedex.Services;
 
+public enum HistoryStatus { Success, NoSpeech, Failed }
+
 /// A single transcription history entry with metadata.
 public record HistoryEntry(
     string Id,

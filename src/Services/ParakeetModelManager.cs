@@ -13,6 +13,8 @@ using Serilog;
 
 namespace Tordedex.Services;
 
+public enum ParakeetModelState { NotDownloaded, Downloading, Verifying, Ready, Failed }
+
 /// Manages the on-device Parakeet TDT v3 INT8 model bundle.
 ///
 /// The bundle is a single .tar.gz containing all four required files at its

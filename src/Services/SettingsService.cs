@@ -4,6 +4,8 @@ using System.Text.Json.Serialization;
 
 namespace Tordedex.Services;
 
+public enum LocalFormattingMode { Off, Fast, Enhanced }
+
 public class SettingsService
 {
     private readonly string _filePath;

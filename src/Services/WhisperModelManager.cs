@@ -7,6 +7,8 @@ using Serilog;
 
 namespace Tordedex.Services;
 
+public enum WhisperModelState { NotDownloaded, Downloading, Ready, Failed }
+
 /// <summary>
 /// One Whisper ggml model the user can pick. <c>Id</c> is the bare name
 /// (e.g. "base") used to build the <c>ggml-{name}.bin</c> filename.

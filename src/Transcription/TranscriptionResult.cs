@@ -7,7 +7,7 @@ public record TranscriptionResult(
     string Text,
     string Provider,
     TimeSpan Latency,
-    bool WasFormatted,
+    bool WasFormatted = false,
     string? DetectedLanguage = null,
     bool TranslationFailed = false
 );

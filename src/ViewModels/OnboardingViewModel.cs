@@ -11,6 +11,14 @@ using System.Windows.Threading;
 
 namespace Tordedex.ViewModels;
 
+public enum OnboardingStep { Welcome, Microphone, Shortcut, HoldToTalk, Test }
+
+public enum StepStatus { Pending, Current, Completed, Skipped }
+
+public enum TestState { Ready, Recording, Result }
+
+public enum SampleCard { Email, Todo }
+
 public partial class OnboardingViewModel : ObservableObject
 {
     private readonly SettingsService _settings;

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Tordedex;
+
+public partial class App : Application
+{
+}

@@ -1,0 +1,3 @@
+namespace Tordedex.Core;
+
+public enum RecordingState { Idle, Recording, Processing }

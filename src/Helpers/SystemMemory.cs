@@ -1,0 +1,6 @@
+namespace Tordedex.Helpers;
+
+public static class SystemMemory
+{
+    public static double? GetTotalGiB() => throw new NotImplementedException();
+}
