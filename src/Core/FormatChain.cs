@@ -11,22 +11,25 @@ public class FormatChain
 {
     public static FormatChain Shared { get; } = new();
 
-    // A filler takes a comma on either side with it, so "the, uh, thing" becomes "the thing".
+    // A filler takes a comma on either side with it, so "the, uh, thing" becomes "the thing";
+    // only spaces and tabs go with it, so line breaks the speaker dictated stay.
     private static readonly Regex Fillers = new(
-        @",?\s*\b(?:u+h+m*|u+m+|erm?|a+h+|h+m+|m+h?m+)\b\s*,?",
+        @",?[ \t]*\b(?:u+h+m*|u+m+|erm?|a+h+|h+m+|m+h?m+)\b[ \t]*,?",
         RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     // "you know" is only a filler when it is not the verb: "do you know", "you know what I mean"
     // and "you know the answer" keep it.
     private static readonly Regex YouKnow = new(
-        @",?\s*(?<!\b(?:do|did|does|don't|didn't|doesn't|would|if|as)\s+)\byou know\b(?!\s+(?:what|how|why|where|who|when|whether|if|that|this|the|a|an|it|him|her|them|me|us|about)\b)\s*,?",
+        @",?[ \t]*(?<!\b(?:do|did|does|don't|didn't|doesn't|would|if|as)\s+)\byou know\b(?!\s+(?:what|how|why|where|who|when|whether|if|that|this|the|a|an|it|him|her|them|me|us|about)\b)[ \t]*,?",
         RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     private static readonly Regex Spaces = new(@"[ \t]{2,}", RegexOptions.Compiled);
+    private static readonly Regex LineEdges = new(@"^[ \t]+|[ \t]+$", RegexOptions.Compiled | RegexOptions.Multiline);
     private static readonly Regex SpaceBeforePunct = new(@"[ \t]+([,.!?;:])", RegexOptions.Compiled);
     private static readonly Regex RepeatedComma = new(@",(?:\s*,)+", RegexOptions.Compiled);
     private static readonly Regex LoneI = new(@"\bi\b(?!\.\w)", RegexOptions.Compiled | RegexOptions.CultureInvariant);
-    private static readonly Regex SentenceStart = new(@"(?:^|[.!?]\s+|\n\s*)\p{Ll}", RegexOptions.Compiled);
+    // A dotted abbreviation ("i.e.", "e.g.") ends no sentence, so the word after it stays lower-case.
+    private static readonly Regex SentenceStart = new(@"(?:^|(?<!\b\p{L}\.\p{L})[.!?]\s+|\n\s*)\p{Ll}", RegexOptions.Compiled);
 
     /// <summary>Runs every regex once so the first real call doesn't pay static-ctor + Regex JIT cost.</summary>
     public void WarmUp() => Format("um so you know i think, uh, it works");
@@ -40,7 +43,7 @@ public class FormatChain
         text = YouKnow.Replace(text, " ");
         text = RepeatedComma.Replace(text, ",");
         text = SpaceBeforePunct.Replace(text, "$1");
-        text = Spaces.Replace(text, " ").Trim().TrimStart(',', ';', ':', '.', ' ');
+        text = LineEdges.Replace(Spaces.Replace(text, " "), "").Trim().TrimStart(',', ';', ':', '.', ' ');
         // Nothing but fillers and punctuation: nothing to give, the caller tries the next formatter.
         if (!text.Any(char.IsLetterOrDigit)) return null;
 
