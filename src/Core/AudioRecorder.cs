@@ -31,6 +31,7 @@ public class AudioRecorder : IAudioRecorder
     private MemoryStream _pcm = new();
     private readonly Stopwatch _sinceStart = new();
     private volatile bool _sawSignal;
+    private volatile bool _stopRequested;
     private volatile float _peak;
     private volatile float _lastPeak;
 
@@ -81,6 +82,7 @@ public class AudioRecorder : IAudioRecorder
             _pcm = new MemoryStream();
             _peak = 0f;
             _sawSignal = false;
+            _stopRequested = false;
             _sinceStart.Restart();
         }
         capture.DataAvailable += OnDataAvailable;
@@ -102,15 +104,9 @@ public class AudioRecorder : IAudioRecorder
 
     public byte[] StopRecording()
     {
-        WasapiCapture? capture;
-        MMDevice? device;
-        lock (_lock)
-        {
-            capture = _capture;
-            device = _device;
-            _capture = null;
-            _device = null;
-        }
+        _stopRequested = true;
+        var capture = _capture;
+        var device = _device;
         if (capture != null)
         {
             capture.StopRecording();
@@ -130,6 +126,10 @@ public class AudioRecorder : IAudioRecorder
 
         lock (_lock)
         {
+            // Detached only now, so the buffers delivered while the capture thread wound down
+            // are part of the recording.
+            _capture = null;
+            _device = null;
             _sinceStart.Reset();
             _lastPeak = _peak;
             var pcm = _pcm.ToArray();
@@ -204,9 +204,8 @@ public class AudioRecorder : IAudioRecorder
 
     private void OnRecordingStopped(object? sender, StoppedEventArgs e)
     {
-        // StopRecording detaches the capture before stopping it, so a stop that still finds it
-        // attached was not asked for: the device went away or the driver failed.
-        if (!ReferenceEquals(sender, _capture)) return;
+        // A stop that StopRecording did not ask for: the device went away or the driver failed.
+        if (_stopRequested || !ReferenceEquals(sender, _capture)) return;
         Log.Warning(e.Exception, "[AUDIO] Capture ended by itself");
         OnAutoStopped?.Invoke();
     }

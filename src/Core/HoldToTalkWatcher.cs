@@ -106,7 +106,10 @@ public sealed class HoldToTalkWatcher : IDisposable
     {
         foreach (var vk in ModifierVks)
         {
-            if (vk != _vk && (GetAsyncKeyState(vk) & 0x8000) != 0) return true;
+            if (vk == _vk) continue;
+            // AltGr layouts send a synthetic Left Ctrl with every Right Alt press.
+            if (vk == 0xA2 && _vk == 0xA5) continue;
+            if ((GetAsyncKeyState(vk) & 0x8000) != 0) return true;
         }
         return false;
     }
