@@ -37,7 +37,7 @@ public static class DevEnvLoader
     /// <summary>
     /// Parse dotenv-style text: <c>KEY=value</c> per line, <c>#</c> comments,
     /// blank lines skipped, one matching pair of surrounding quotes stripped.
-    /// A BOM or trailing <c>\r</c> is absorbed by the key/value trim.
+    /// A BOM or trailing <c>\r</c> is trimmed off with the surrounding whitespace.
     /// </summary>
     public static Dictionary<string, string> Parse(IEnumerable<string> lines)
     {
@@ -45,7 +45,7 @@ public static class DevEnvLoader
         var dict = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var raw in lines)
         {
-            var line = raw.Trim();
+            var line = raw.Trim().TrimStart('\uFEFF');
             if (line.Length == 0 || line.StartsWith("#")) continue;
 
             var eq = line.IndexOf('=');
