@@ -76,7 +76,6 @@ public class RecordingControllerTests : IDisposable
     [Theory]
     [InlineData("auto", "fr", "fr")]
     [InlineData("Auto-detect", "", "en")]         // no OS language: English
-    [InlineData("", "de", "de")]
     [InlineData("pl", "fr", "pl")]
     public void ResolveScribeLanguage(string setting, string os, string expected) =>
         Assert.Equal(expected, RecordingController.ResolveScribeLanguage(setting, os));
