@@ -49,7 +49,14 @@ public static class Program
             using var ms = new MemoryStream();
             await file.CopyToAsync(ms, ct);
             if (CheckWav(ms.ToArray()) is string problem) return Results.BadRequest(new { error = problem });
-            return Results.Json(new { text = await RecognizeAsync(ms.ToArray(), ct) });
+            try
+            {
+                return Results.Json(new { text = await RecognizeAsync(ms.ToArray(), ct) });
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                return Results.Json(new { error = "recognition failed: " + ex.Message }, statusCode: 502);
+            }
         });
 
         // The envelope CloudTranscriptionService.ExtractFormattedText reads: choices[0].message.content
@@ -136,18 +143,25 @@ public static class Program
                 }
                 catch (Exception ex) when (ex is JsonException or KeyNotFoundException or InvalidOperationException) { }
 
+                object reply = new { type = "error", text = started ? "expected audio or commit" : "expected start" };
                 if (type == "commit" && started)
                 {
-                    var text = await RecognizeAsync(Wav(pcm.ToArray()), ct);
-                    var format = formatting && text.Length > 0;
-                    await SendAsync(ws, new { type = "final", text = format ? CleanUp(text) : text, provider = "pocketsphinx",
-                        format = format ? "prose" : null }, ct);
+                    try
+                    {
+                        var text = await RecognizeAsync(Wav(pcm.ToArray()), ct);
+                        var format = formatting && text.Length > 0;
+                        reply = new { type = "final", text = format ? CleanUp(text) : text, provider = "pocketsphinx",
+                            format = format ? "prose" : null };
+                    }
+                    catch (Exception ex) when (ex is not OperationCanceledException)
+                    {
+                        reply = new { type = "error", text = "recognition failed: " + ex.Message };
+                    }
                 }
-                else
-                {
-                    await SendAsync(ws, new { type = "error", text = started ? "expected audio or commit" : "expected start" }, ct);
-                }
-                await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, null, ct);
+                await SendAsync(ws, reply, ct);
+                // Output side only: the client disposes its socket after the final message
+                // without answering the close handshake.
+                await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, ct);
                 return;
             }
         }
