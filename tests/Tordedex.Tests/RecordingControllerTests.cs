@@ -8,17 +8,14 @@ namespace Tordedex.Tests;
 
 public class RecordingControllerTests : IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("tdx-rec-").FullName;
+    private readonly TempHome _home = new();
     private readonly string? _oldTier = Environment.GetEnvironmentVariable(LicenseManager.ForceTierEnvVar);
-    private readonly string? _oldHome = Environment.GetEnvironmentVariable("HOME");
-
-    public RecordingControllerTests() => Environment.SetEnvironmentVariable("HOME", _dir);
+    private string _dir => _home.Dir;
 
     public void Dispose()
     {
         Environment.SetEnvironmentVariable(LicenseManager.ForceTierEnvVar, _oldTier);
-        Environment.SetEnvironmentVariable("HOME", _oldHome);
-        Directory.Delete(_dir, true);
+        _home.Dispose();
     }
 
     private sealed class FakeStt : ITranscriptionService

@@ -9,23 +9,18 @@ namespace Tordedex.Tests;
 
 public class ViewModelTests : IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("tdx-vm-").FullName;
+    private readonly TempHome _home = new();
     private readonly string? _oldTier = Environment.GetEnvironmentVariable(LicenseManager.ForceTierEnvVar);
-    private readonly string? _oldHome = Environment.GetEnvironmentVariable("HOME");
     private readonly CultureInfo _oldCulture = CultureInfo.CurrentCulture;
+    private string _dir => _home.Dir;
 
-    public ViewModelTests()
-    {
-        Environment.SetEnvironmentVariable("HOME", _dir);
-        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-    }
+    public ViewModelTests() => CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
 
     public void Dispose()
     {
         CultureInfo.CurrentCulture = _oldCulture;
         Environment.SetEnvironmentVariable(LicenseManager.ForceTierEnvVar, _oldTier);
-        Environment.SetEnvironmentVariable("HOME", _oldHome);
-        Directory.Delete(_dir, true);
+        _home.Dispose();
     }
 
     private sealed class NoStt : ITranscriptionService
