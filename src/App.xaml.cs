@@ -31,6 +31,7 @@ public partial class App : Application
     private HoldToTalkWatcher _holdWatcher = null!;
     private HotDeviceWatcher? _deviceWatcher;
     private UpdateService? _updates;
+    private TestApiServer? _testApi;
     private NotifyIcon _tray = null!;
     private SettingsWindow? _settingsWindow;
     private HistoryWindow? _historyWindow;
@@ -82,6 +83,12 @@ public partial class App : Application
         _controller.OnFallbackNotice += msg => FloatingIndicator.Show(msg, IndicatorState.CloudFallback);
         _controller.OnFreeTierExhausted += () => Dispatcher.BeginInvoke(OpenPurchase);
         _controller.OnStateChanged += state => Dispatcher.BeginInvoke(() => OnRecordingStateChanged(state));
+        // Off unless the .env sets a port, so a normal start never listens.
+        if (int.TryParse(DevEnvLoader.Get("TEST_API_PORT"), out var testApiPort))
+        {
+            try { _testApi = new TestApiServer(_controller, testApiPort); _testApi.Start(); }
+            catch (Exception ex) { Log.Warning(ex, "[TEST-API] Not started"); }
+        }
 
         CreateTrayIcon();
         _holdWatcher = new HoldToTalkWatcher(_controller);
@@ -257,6 +264,7 @@ public partial class App : Application
         _hotkeys.Dispose();
         _holdWatcher.Dispose();
         _deviceWatcher?.Dispose();
+        _testApi?.Dispose();
         _tray.Visible = false;
         _tray.Dispose();
         _local.Dispose();
