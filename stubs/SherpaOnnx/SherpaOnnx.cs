@@ -1,6 +1,9 @@
 // Stand-in for the sherpa-onnx C# binding (namespace SherpaOnnx), which no package registry here
 // serves. It holds only what ParakeetTranscriptionService calls. It checks that the model files the
-// config names exist and accepts audio, but it recognizes nothing: Result.Text stays empty.
+// config names exist, but does not read them: Decode hands the audio to Debian's pocketsphinx
+// (packages pocketsphinx and pocketsphinx-en-us), so it recognises English only.
+using System.Diagnostics;
+
 namespace SherpaOnnx;
 
 public class OfflineTransducerModelConfig
@@ -31,7 +34,7 @@ public class OfflineRecognizerResult
 
 public class OfflineStream : IDisposable
 {
-    private readonly List<float> _samples = new();
+    internal List<float> Samples { get; } = new();
 
     public OfflineRecognizerResult Result { get; } = new();
 
@@ -40,10 +43,10 @@ public class OfflineStream : IDisposable
     public void AcceptWaveform(int sampleRate, float[] samples)
     {
         SampleRate = sampleRate;
-        _samples.AddRange(samples);
+        Samples.AddRange(samples);
     }
 
-    public void Dispose() => _samples.Clear();
+    public void Dispose() => Samples.Clear();
 }
 
 public class OfflineRecognizer : IDisposable
@@ -59,8 +62,44 @@ public class OfflineRecognizer : IDisposable
 
     public OfflineStream CreateStream() => new();
 
-    /// <summary>No recognizer engine is behind this stand-in: the stream's text stays empty.</summary>
-    public void Decode(OfflineStream stream) => stream.Result.Text = "";
+    /// <summary>
+    /// Writes the samples as a 16-bit mono WAV, runs pocketsphinx_continuous on it and sets the
+    /// recognised lines, joined by spaces, as the text. No samples give empty text; a recogniser
+    /// that cannot be run throws.
+    /// </summary>
+    public void Decode(OfflineStream stream)
+    {
+        stream.Result.Text = "";
+        if (stream.Samples.Count == 0) return;
+        var path = Path.Combine(Path.GetTempPath(), $"sherpa-standin-{Guid.NewGuid():N}.wav");
+        File.WriteAllBytes(path, Wav(stream.SampleRate, stream.Samples));
+        try
+        {
+            var psi = new ProcessStartInfo("pocketsphinx_continuous") { RedirectStandardOutput = true };
+            foreach (var a in new[] { "-infile", path, "-logfn", "/dev/null" }) psi.ArgumentList.Add(a);
+            using var p = Process.Start(psi)!;
+            var output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            if (p.ExitCode != 0) throw new InvalidOperationException($"pocketsphinx_continuous exited with {p.ExitCode}");
+            // One line per utterance it found.
+            stream.Result.Text = string.Join(' ', output.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+        }
+        finally { File.Delete(path); }
+    }
+
+    /// <summary>44-byte RIFF header around the samples as 16-bit mono PCM.</summary>
+    private static byte[] Wav(int sampleRate, List<float> samples)
+    {
+        using var ms = new MemoryStream();
+        using var w = new BinaryWriter(ms);
+        w.Write("RIFF"u8); w.Write(36 + samples.Count * 2); w.Write("WAVE"u8);
+        w.Write("fmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(sampleRate); w.Write(sampleRate * 2);
+        w.Write((short)2); w.Write((short)16);
+        w.Write("data"u8); w.Write(samples.Count * 2);
+        foreach (var s in samples) w.Write((short)(Math.Clamp(s, -1f, 1f) * short.MaxValue));
+        w.Flush();
+        return ms.ToArray();
+    }
 
     public void Dispose() { }
 }

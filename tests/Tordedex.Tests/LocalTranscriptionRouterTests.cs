@@ -68,7 +68,7 @@ public class LocalTranscriptionRouterTests : IDisposable
 
         Assert.NotNull(result);
         Assert.Equal("parakeet-local", result!.Provider);
-        Assert.Equal("", result.Text); // the stand-in recognises nothing
+        Assert.Equal("", result.Text); // silence: pocketsphinx finds no words
         Assert.False(Logged("[LOCAL]"));
     }
 

@@ -4,6 +4,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using Tordedex.Services;
+using Tordedex.Transcription;
 using Xunit;
 
 namespace Tordedex.Tests;
@@ -123,6 +124,15 @@ public class ModelDownloadTests
         Assert.Equal(1.0, progress[^1]);
         Assert.Equal(ParakeetModelManager.RequiredFiles.Order(), Directory.GetFiles(m.Dir).Select(Path.GetFileName).Order());
         Assert.All(ModelFiles(), f => Assert.Equal(f.Data, File.ReadAllBytes(Path.Combine(m.Dir, f.Name))));
+
+        // The extracted model serves English through the local router (the SherpaOnnx stand-in
+        // recognises with pocketsphinx).
+        var wav = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", "hello-world.wav"));
+        using var router = new LocalTranscriptionRouter(new ParakeetTranscriptionService(new ParakeetModelManager(m.Dir)),
+            new LocalTranscriptionService(Path.Combine(home.Dir, "whisper")), () => "en");
+        var result = await router.TranscribeAsync(wav, "en");
+        Assert.Equal("parakeet-local", result?.Provider);
+        Assert.Contains("tomorrow", result!.Text);
     }
 
     [Theory]
