@@ -18,13 +18,15 @@ public sealed class TestApiServer : IDisposable
     public TestApiServer(RecordingController controller, int port)
     {
         _controller = controller;
-        _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        // "localhost" and not 127.0.0.1: http.sys matches it to local traffic only, and lets a
+        // user without admin rights listen on it.
+        _listener.Prefixes.Add($"http://localhost:{port}/");
     }
 
     public void Start()
     {
-        _controller.IsTestMode = true;
         _listener.Start();
+        _controller.IsTestMode = true;
         _ = Task.Run(ServeAsync);
         Log.Information("[TEST-API] Listening on {Prefix}", _listener.Prefixes.First());
     }
