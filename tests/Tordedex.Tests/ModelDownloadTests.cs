@@ -28,7 +28,7 @@ public class ModelDownloadTests
     }
 
     /// One view over the three managers, so the shared download rules run against each.
-    private sealed record Manager(string Dir, string Url, string? FinalFile,
+    private sealed record Manager(string Dir, string? FinalFile,
         Func<IProgress<double>?, Task> Download, Action Cancel, Func<string> State, Func<string?> Error);
 
     private static HttpResponseMessage Ok(byte[] body) => new(HttpStatusCode.OK) { Content = new ByteArrayContent(body) };
@@ -43,14 +43,14 @@ public class ModelDownloadTests
             case "whisper":
                 // The Settings pick decides file name and URL.
                 var w = new WhisperModelManager(dir, http, () => "tiny");
-                return new(dir, WhisperUrl, w.ModelFilePath, w.DownloadAsync, w.CancelDownload, () => w.State.ToString(), () => w.LastError);
+                return new(dir, w.ModelFilePath, w.DownloadAsync, w.CancelDownload, () => w.State.ToString(), () => w.LastError);
             case "format":
                 var f = new LocalFormatModelManager(dir, http);
-                return new(dir, FormatUrl, f.ModelFilePath, f.DownloadAsync, f.CancelDownload, () => f.State.ToString(), () => f.LastError);
+                return new(dir, f.ModelFilePath, f.DownloadAsync, f.CancelDownload, () => f.State.ToString(), () => f.LastError);
             default:
                 dir = Path.Combine(dir, "parakeet-tdt-v3-int8");
                 var p = new ParakeetModelManager(dir, http);
-                return new(dir, BundleUrl, null, p.DownloadAsync, p.CancelDownload, () => p.State.ToString(), () => p.LastError);
+                return new(dir, null, p.DownloadAsync, p.CancelDownload, () => p.State.ToString(), () => p.LastError);
         }
     }
 
@@ -74,9 +74,10 @@ public class ModelDownloadTests
         $$"""{"version":"1.2","bundle_sha256":"{{bundleSha}}","files":[{{string.Join(",",
             files.Select(f => $$"""{"name":"{{f.Name}}","size":1,"sha256":"{{f.Sha}}"}"""))}}]}""";
 
-    /// Serves a good manifest for a good bundle; the model or bundle URL answers with `model`.
-    private static Func<HttpRequestMessage, HttpResponseMessage> Serve(string url, Func<HttpResponseMessage> model)
+    /// Serves a good manifest for a good bundle; the model or bundle URL of `kind` answers with `model`.
+    private static Func<HttpRequestMessage, HttpResponseMessage> Serve(string kind, Func<HttpResponseMessage> model)
     {
+        var url = kind switch { "whisper" => WhisperUrl, "format" => FormatUrl, _ => BundleUrl };
         var files = ModelFiles();
         var bundle = Bundle(files);
         var manifest = Manifest(Sha(bundle), files.Select(f => (f.Name, Sha(f.Data))));
@@ -92,7 +93,7 @@ public class ModelDownloadTests
     {
         using var home = new TempHome();
         var body = RandomNumberGenerator.GetBytes(200_000);
-        var m = Make(kind, home.Dir, Serve(kind == "whisper" ? WhisperUrl : FormatUrl, () => Ok(body)));
+        var m = Make(kind, home.Dir, Serve(kind, () => Ok(body)));
         var seen = new List<(double Value, bool Part, bool Final)>();
 
         await m.Download(new Progress(v => seen.Add((v, File.Exists(m.FinalFile + ".part"), File.Exists(m.FinalFile)))));
@@ -172,8 +173,7 @@ public class ModelDownloadTests
     {
         using var home = new TempHome();
         Manager m = null!;
-        m = Make(kind, home.Dir, Serve(kind switch { "whisper" => WhisperUrl, "format" => FormatUrl, _ => BundleUrl },
-            () => Ok(kind == "parakeet" ? Bundle(ModelFiles()) : new byte[200_000])));
+        m = Make(kind, home.Dir, Serve(kind, () => Ok(kind == "parakeet" ? Bundle(ModelFiles()) : new byte[200_000])));
 
         await m.Download(new Progress(_ => m.Cancel()));
 
@@ -188,8 +188,7 @@ public class ModelDownloadTests
     public async Task HttpError_Fails_WithMessage_AndNoFiles(string kind)
     {
         using var home = new TempHome();
-        var m = Make(kind, home.Dir, Serve(kind switch { "whisper" => WhisperUrl, "format" => FormatUrl, _ => BundleUrl },
-            () => new HttpResponseMessage(HttpStatusCode.ServiceUnavailable)));
+        var m = Make(kind, home.Dir, Serve(kind, () => new HttpResponseMessage(HttpStatusCode.ServiceUnavailable)));
 
         await m.Download(null);
 
