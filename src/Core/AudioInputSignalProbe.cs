@@ -43,8 +43,9 @@ public static class AudioInputSignalProbe
 
             capture = new WasapiCapture(device);
             // Read once and captured by the handler, so every buffer is decoded with the device's
-            // shared-mode format.
-            var format = capture.WaveFormat;
+            // shared-mode format; the extensible form that format usually takes is read as the
+            // plain PCM or float format it describes.
+            var format = capture.WaveFormat is WaveFormatExtensible extensible ? extensible.ToStandardWaveFormat() : capture.WaveFormat;
             float peak = 0f;
             var peakLock = new object();
 

@@ -64,7 +64,9 @@ public class AudioRecorder : IAudioRecorder
             device.Dispose();
             throw;
         }
-        var format = capture.WaveFormat;
+        // Shared mode reports the extensible form; it is read as the plain PCM or float format it
+        // describes.
+        var format = capture.WaveFormat is WaveFormatExtensible extensible ? extensible.ToStandardWaveFormat() : capture.WaveFormat;
         var resampler = new WdlResampler();
         // Linear interpolation behind a 2-stage low-pass, the setting NAudio's own
         // WdlResamplingSampleProvider uses; input-driven so each buffer is converted as it comes.
