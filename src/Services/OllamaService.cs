@@ -771,10 +771,13 @@ HARD RULES:
                     new { role = "user", content = userMessage }
                 },
                 temperature = 0.0,
-                max_tokens = 256,
+                // Room for a long dictation's whole JSON reply; the 10s timeout still bounds the call.
+                max_tokens = 4096,
                 // response_format json_object forces the model to emit a JSON envelope.
                 response_format = new { type = "json_object" },
-                stop = new[] { "\n\n\n", "\"}\n" },
+                // Only runs of newlines after the envelope; a stop text is cut from the reply, so
+                // one that ends the envelope would leave it unclosed.
+                stop = new[] { "\n\n\n" },
                 keep_alive = "15m",
                 stream = true // SSE streaming
             });
@@ -840,15 +843,16 @@ HARD RULES:
 
         // Lines without the "data:" prefix (SSE comments, event names, blank separators) are
         // skipped; only "data:" payloads carry deltas.
-        while (!reader.EndOfStream)
+        // The read itself takes the token, so a stream that stalls is ended by the timeout.
+        string? line;
+        while ((line = await reader.ReadLineAsync(ct)) != null)
         {
             ct.ThrowIfCancellationRequested();
-            var line = await reader.ReadLineAsync(ct);
             if (string.IsNullOrEmpty(line)) continue;
             if (!line.StartsWith("data:")) continue;
             var payload = line.Substring(5).Trim();
             // "[DONE]" ends the read even if more bytes follow; a stream closed without it ends at
-            // EndOfStream.
+            // the end of the stream.
             if (payload == "[DONE]") break;
 
             try

@@ -109,9 +109,15 @@ public static class Program
             if (!models.ContainsKey(name))
                 return Results.Json(new { error = new { message = $"model \"{name}\" not found, try pulling it first", type = "api_error" } }, statusCode: 404);
 
-            // OllamaService fences the transcript in """ … """; anything else is taken whole.
+            // OllamaService fences the transcript in """ … """; anything else is taken whole. The
+            // reply ends in a newline, as a model's often does.
             var fenced = Regex.Match(user, "\"\"\"\\n([\\s\\S]*?)\\n\"\"\"");
-            var content = JsonSerializer.Serialize(new { text = CleanUp(fenced.Success ? fenced.Groups[1].Value : user), format = "prose" });
+            var content = JsonSerializer.Serialize(new { text = CleanUp(fenced.Success ? fenced.Groups[1].Value : user), format = "prose" }) + "\n";
+            // As on a real server, generation ends after max_tokens (a token here is one streamed
+            // word) or before the first stop sequence.
+            content = string.Concat(Regex.Matches(content, @"\S+\s*").Select(m => m.Value).Take(body?["max_tokens"]?.GetValue<int>() ?? int.MaxValue));
+            foreach (var stop in (body?["stop"] as JsonArray)?.Select(s => s?.GetValue<string>()) ?? [])
+                if (!string.IsNullOrEmpty(stop) && content.IndexOf(stop, StringComparison.Ordinal) is var at and >= 0) content = content[..at];
             var id = "chatcmpl-" + Random.Shared.Next(1000);
             var created = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             if (body?["stream"]?.GetValue<bool>() != true)

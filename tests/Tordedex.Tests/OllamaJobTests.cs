@@ -81,6 +81,15 @@ public class OllamaJobTests : IClassFixture<OllamaStandInFixture>
     }
 
     [Fact]
+    public async Task Format_LongDictationComesBackWhole()
+    {
+        Assert.True(await Ollama.PullModelAsync());
+        // 315 words: a reply of more than 256 tokens.
+        var transcript = string.Join(" ", Enumerable.Repeat("we should ship the beta on friday", 45));
+        Assert.Equal("W" + transcript[1..] + ".", await Ollama.FormatAsync(transcript, "Slack"));
+    }
+
+    [Fact]
     public async Task Delete_RemovesTheModelAndASecondDeleteFails()
     {
         Assert.True(await Ollama.PullModelAsync());
