@@ -210,8 +210,10 @@ public class ParakeetModelManager
         }
         catch (System.Exception ex)
         {
-            // Other failures remove only the temp file. Files already extracted stay on disk.
+            // Other failures remove the temp file and, from the verifying step on, the model files,
+            // so a partial extraction cannot make RefreshState report Ready.
             TryDelete(tarPath);
+            if (State == ParakeetModelState.Verifying) DeleteExtractedFiles();
             State = ParakeetModelState.Failed;
             LastError = ex.Message;
             Log.Warning(ex, "[PARAKEET-MODEL] Download failed");
