@@ -151,14 +151,16 @@ public class WhisperModelManager
         Directory.CreateDirectory(_modelDir);
 
         // Created before any await so CancelDownload can reach it as soon as the state reads
-        // Downloading.
-        _downloadCts = new CancellationTokenSource();
+        // Downloading. The run keeps its own, since a Settings pick made meanwhile starts another.
+        var cts = _downloadCts = new CancellationTokenSource();
         State = WhisperModelState.Downloading;
         DownloadProgress = 0;
         LastError = null;
         StateChanged?.Invoke();
 
-        var tempPath = ModelFilePath + ".part";
+        // The path is fixed for the run, so a pick changed mid-download does not rename these bytes.
+        var modelPath = ModelFilePath;
+        var tempPath = modelPath + ".part";
 
         try
         {
@@ -168,22 +170,22 @@ public class WhisperModelManager
             using var response = await http.GetAsync(
                 ModelDownloadUrl,
                 HttpCompletionOption.ResponseHeadersRead,
-                _downloadCts.Token);
+                cts.Token);
             response.EnsureSuccessStatusCode();
 
             // Falls back to the catalog size when the server sends no Content-Length; progress is
             // then an estimate.
             var expectedSize = response.Content.Headers.ContentLength ?? ModelSizeBytes;
 
-            await using (var src = await response.Content.ReadAsStreamAsync(_downloadCts.Token))
+            await using (var src = await response.Content.ReadAsStreamAsync(cts.Token))
             await using (var dst = File.Create(tempPath))
             {
                 var buffer = new byte[81920];
                 long total = 0;
                 int read;
-                while ((read = await src.ReadAsync(buffer, _downloadCts.Token)) > 0)
+                while ((read = await src.ReadAsync(buffer, cts.Token)) > 0)
                 {
-                    await dst.WriteAsync(buffer.AsMemory(0, read), _downloadCts.Token);
+                    await dst.WriteAsync(buffer.AsMemory(0, read), cts.Token);
                     total += read;
                     // Clamped because the real body can exceed the catalog fallback size; a zero
                     // expected size reports 0.
@@ -195,15 +197,18 @@ public class WhisperModelManager
             }
 
             // Rename at the end so a partial download never survives at the canonical path.
-            if (File.Exists(ModelFilePath))
-                File.Delete(ModelFilePath);
-            // ModelFilePath is read again here, so the Settings pick must not change mid-download
-            // or the file lands under the new name.
-            File.Move(tempPath, ModelFilePath);
+            if (File.Exists(modelPath))
+                File.Delete(modelPath);
+            File.Move(tempPath, modelPath);
 
-            State = WhisperModelState.Ready;
-            DownloadProgress = 1.0;
-            Log.Information("[MODEL] Downloaded {Path}", ModelFilePath);
+            // After a pick changed mid-download, the state is the new pick's, which Settings
+            // refreshed.
+            if (modelPath == ModelFilePath)
+            {
+                State = WhisperModelState.Ready;
+                DownloadProgress = 1.0;
+            }
+            Log.Information("[MODEL] Downloaded {Path}", modelPath);
         }
         catch (OperationCanceledException)
         {
@@ -225,9 +230,9 @@ public class WhisperModelManager
         {
             StateChanged?.Invoke();
             // The token source is disposed here, so a late CancelDownload call finds null and does
-            // nothing.
-            _downloadCts?.Dispose();
-            _downloadCts = null;
+            // nothing; one that a later run made is left to that run.
+            cts.Dispose();
+            if (_downloadCts == cts) _downloadCts = null;
         }
     }
 
