@@ -16,7 +16,7 @@ public class ModelDownloadTests
     private const string ManifestUrl = "https://api.speech-models.example/models/parakeet-tdt-v3-int8-latest.json";
     private const string BundleUrl = "https://api.speech-models.example/models/parakeet-tdt-v3-int8-1.2.tar.gz";
 
-    private sealed class Handler(Func<HttpRequestMessage, HttpResponseMessage> respond) : HttpMessageHandler
+    internal sealed class Handler(Func<HttpRequestMessage, HttpResponseMessage> respond) : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage req, CancellationToken ct) =>
             Task.FromResult(respond(req));
@@ -54,16 +54,19 @@ public class ModelDownloadTests
         }
     }
 
-    private static byte[] Bundle(params (string Name, byte[] Data)[] files)
+    /// The gzipped tar of the files; cutTail bytes cut off the end of the tar leave it truncated.
+    private static byte[] Bundle((string Name, byte[] Data)[] files, int cutTail = 0)
     {
-        var ms = new MemoryStream();
-        using (var gz = new GZipStream(ms, CompressionLevel.Fastest, leaveOpen: true))
-        using (var tar = new TarWriter(gz))
+        var tarBytes = new MemoryStream();
+        using (var tar = new TarWriter(tarBytes, leaveOpen: true))
         {
             tar.WriteEntry(new PaxTarEntry(TarEntryType.Directory, "bundle/"));
             foreach (var (name, data) in files)
                 tar.WriteEntry(new PaxTarEntry(TarEntryType.RegularFile, name) { DataStream = new MemoryStream(data) });
         }
+        var ms = new MemoryStream();
+        using (var gz = new GZipStream(ms, CompressionLevel.Fastest, leaveOpen: true))
+            gz.Write(tarBytes.ToArray().AsSpan(..^cutTail));
         return ms.ToArray();
     }
 
@@ -141,11 +144,14 @@ public class ModelDownloadTests
     [InlineData("bad bundle", "Bundle sha256 mismatch")]
     [InlineData("bad file", "File sha256 mismatch: decoder.int8.onnx")]
     [InlineData("missing file", "Missing file after extract: extra.bin")]
+    // The tar ends inside the last file's data (the end blocks and that data cut off), after all
+    // four names were created.
+    [InlineData("cut tar", "Unable to read beyond the end of the stream")]
     public async Task Parakeet_RejectedBundle_FailsAndLeavesNoFiles(string fault, string error)
     {
         using var home = new TempHome();
         var files = ModelFiles();
-        var bundle = Bundle(files);
+        var bundle = Bundle(files, fault == "cut tar" ? 1536 : 0);
         var listed = files.Select(f => (f.Name, Sha: f.Name == "decoder.int8.onnx" && fault == "bad file" ? Sha([1]) : Sha(f.Data))).ToList();
         if (fault == "missing file") listed.Add(("extra.bin", Sha([1])));
         var bundleSha = fault switch { "no hash" => "", "bad bundle" => Sha([1]), _ => Sha(bundle) };
@@ -163,6 +169,36 @@ public class ModelDownloadTests
         Assert.StartsWith(error, m.Error());
         Assert.Equal(fault == "no hash" ? 0 : 1, bundleRequests);
         Assert.Empty(Directory.GetFiles(m.Dir));
+    }
+
+    [Fact]
+    public async Task Whisper_PickChangedMidDownload_EachModelLandsUnderItsOwnName()
+    {
+        using var home = new TempHome();
+        var pick = "tiny";
+        var bodies = new Dictionary<string, byte[]>
+        {
+            [WhisperUrl] = RandomNumberGenerator.GetBytes(200_000),
+            [WhisperUrl.Replace("tiny", "base")] = RandomNumberGenerator.GetBytes(100_000),
+        };
+        var dir = Path.Combine(home.Dir, "models");
+        var w = new WhisperModelManager(dir, () => new HttpClient(new Handler(r => Ok(bodies[r.RequestUri!.ToString()]))), () => pick);
+        Task? second = null;
+
+        // At the first chunk the user picks base in Settings, whose handler refreshes the state
+        // and downloads the new pick.
+        await w.DownloadAsync(new Progress(_ =>
+        {
+            if (second != null) return;
+            pick = "base";
+            w.RefreshState();
+            second = w.DownloadAsync();
+        }));
+        await second!;
+
+        Assert.Equal((WhisperModelState.Ready, null), (w.State, w.LastError));
+        Assert.Equal(["ggml-base.bin", "ggml-tiny.bin"], Directory.GetFiles(dir).Select(f => Path.GetFileName(f)).Order());
+        Assert.All(bodies, b => Assert.Equal(b.Value, File.ReadAllBytes(Path.Combine(dir, b.Key[(b.Key.LastIndexOf('/') + 1)..]))));
     }
 
     [Theory]
