@@ -119,8 +119,8 @@ public class LocalTranscriptionService : ITranscriptionService, IDisposable
             {
                 segments.Add(segment.Text);
             }
-            // Only a completed decode refreshes the idle clock, so timed-out or failed calls do
-            // not keep the model warm.
+            // A completed decode refreshes the idle clock again, after the refresh taken with the
+            // model at the start.
             _lastUsed = DateTime.UtcNow;
 
             var text = string.Join(" ", segments).Trim();
@@ -154,6 +154,9 @@ public class LocalTranscriptionService : ITranscriptionService, IDisposable
     {
         lock (_loadLock)
         {
+        // Taken under the lock, so the idle check cannot unload the model this caller is about to
+        // decode with.
+        _lastUsed = DateTime.UtcNow;
         var currentFile = ModelFileName;
 
         // If already loaded with the right model and language, use it
@@ -213,24 +216,30 @@ public class LocalTranscriptionService : ITranscriptionService, IDisposable
     }
 
     /// <summary>
-    /// Also called from the timer thread without taking the load lock, so it can run concurrently
-    /// with a load or transcription.
+    /// Also called from the timer thread; the load lock keeps it from running during a load.
     /// </summary>
     public void UnloadModel()
     {
+        lock (_loadLock)
+        {
         _processor?.Dispose();
         _processor = null;
         _factory?.Dispose();
         _factory = null;
         Log.Information("[LOCAL] Model unloaded");
+        }
     }
 
     private void CheckUnload(object? state)
     {
         // With 5-minute checks and a 30-minute limit, the model unloads between 30 and 35 minutes
-        // after last use.
-        if (_processor is not null && DateTime.UtcNow - _lastUsed > UnloadAfter)
-            UnloadModel();
+        // after last use. The check and the unload hold the load lock together, so a
+        // transcription that has just taken the model is seen as use.
+        lock (_loadLock)
+        {
+            if (_processor is not null && DateTime.UtcNow - _lastUsed > UnloadAfter)
+                UnloadModel();
+        }
     }
 
     public void Dispose()

@@ -91,6 +91,9 @@ public class ParakeetTranscriptionService : ITranscriptionService, IDisposable
     {
         lock (_loadLock)
         {
+            // Taken under the lock, so the idle check cannot unload the recognizer this caller is
+            // about to decode with.
+            _lastUsed = DateTime.UtcNow;
             if (_recognizer is not null) return;
 
             var dir = _mgr.ModelDir;
@@ -145,10 +148,13 @@ public class ParakeetTranscriptionService : ITranscriptionService, IDisposable
 
     private void CheckUnload(object? state)
     {
-        // The check runs outside the lock, but the unload itself is serialized with loading
-        // through the lock.
-        if (_recognizer is not null && DateTime.UtcNow - _lastUsed > UnloadAfter)
-            UnloadModel();
+        // The check and the unload hold the lock together, so a transcription that has just taken
+        // the recognizer is seen as use.
+        lock (_loadLock)
+        {
+            if (_recognizer is not null && DateTime.UtcNow - _lastUsed > UnloadAfter)
+                UnloadModel();
+        }
     }
 
     public void UnloadModel()
