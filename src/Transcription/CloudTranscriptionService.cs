@@ -91,12 +91,13 @@ public class CloudTranscriptionService : ITranscriptionService
         while (attempt <= maxAttempts)
         {
             var result = await TryTranscribeOnceAsync(wavData, language, attempt, ct, isOnboarding);
-            // Every failure returns null, including a 429 or 403, so any null result leads to the
-            // second attempt unless ct was cancelled.
+            // Every failure returns null, including a 429 or 403, so a null result leads to the
+            // second attempt unless ct was cancelled or the proxy refused for a rate limit or quota.
             if (result is not null) return result;
 
-            // Exhausted? Or the failure was user-cancel? Don't retry.
-            if (ct.IsCancellationRequested) return null;
+            // Exhausted? Or the failure was user-cancel, or a refusal a retry would only repeat?
+            // Don't retry.
+            if (ct.IsCancellationRequested || LastRateLimitType != null || LastQuotaExceeded) return null;
             if (attempt == 1) Log.Information("[CLOUD] Retrying transcribe after transient failure");
             attempt++;
         }
@@ -172,18 +173,19 @@ public class CloudTranscriptionService : ITranscriptionService
             if (isOnboarding)
                 request.Headers.Add("X-Tordedex-Onboarding", "1");
 
-            // ResponseHeadersRead makes SendAsync return as soon as the headers arrive, which is
-            // the moment the watchdog is stopped. The body is read afterwards.
-            var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cts.Token);
-            watchdog.Stop();
-            var uploadMs = sw.ElapsedMilliseconds;
-
-            // These fields are cleared only once response headers arrive. After a timeout or
-            // network exception they keep whatever the previous call set.
+            // These fields are cleared before each attempt, so after a timeout or network
+            // exception they do not keep what an earlier call set.
             LastRateLimitType = null;
             LastQuotaExceeded = false;
             LastQuotaWordsUsed = null;
             LastQuotaWordsLimit = null;
+
+            // ResponseHeadersRead makes SendAsync return as soon as the headers arrive, which is
+            // the moment the watchdog is stopped. The body is read afterwards, and the response is
+            // disposed on every path so the connection goes back to the pool.
+            using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cts.Token);
+            watchdog.Stop();
+            var uploadMs = sw.ElapsedMilliseconds;
 
             if (!response.IsSuccessStatusCode)
             {
@@ -197,7 +199,7 @@ public class CloudTranscriptionService : ITranscriptionService
 
                 // The error body is read before the 403 check so that it can be logged for every
                 // non-success status, not only for quota errors.
-                var errorBody = await response.Content.ReadAsStringAsync(ct);
+                var errorBody = await response.Content.ReadAsStringAsync(cts.Token);
                 if (response.StatusCode == System.Net.HttpStatusCode.Forbidden)
                 {
                     try
@@ -221,9 +223,9 @@ public class CloudTranscriptionService : ITranscriptionService
                 return null;
             }
 
-            // This body read uses ct rather than cts, so only caller cancellation bounds it, not
-            // the size-scaled timeout.
-            var json = await response.Content.ReadAsStringAsync(ct);
+            // The size-scaled timeout bounds the body read too, so a body that stalls after the
+            // headers is given up on like a stalled upload.
+            var json = await response.Content.ReadAsStringAsync(cts.Token);
             var downloadMs = sw.ElapsedMilliseconds - uploadMs;
             using var doc = JsonDocument.Parse(json);
             var text = doc.RootElement.GetProperty("text").GetString() ?? "";
@@ -260,13 +262,13 @@ public class CloudTranscriptionService : ITranscriptionService
         CancellationToken ct = default, bool isOnboarding = false,
         string outputLanguage = "auto")
     {
+        // This is reset before the request so that every failure path, and the short-text path
+        // below, leaves it false.
+        LastTranslated = false;
+
         // Text shorter than 20 characters is never sent. The null return tells the caller to keep
         // the raw text, the same as a failure.
         if (text.Length < 20) return null;
-
-        // This is reset before the request so that every failure path, and the short-text path
-        // above, leaves it false.
-        LastTranslated = false;
 
         try
         {
