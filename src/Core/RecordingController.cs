@@ -678,8 +678,8 @@ public class RecordingController : IHotkeyCallback
                 (IsTestMode || _license?.CurrentTier != LicenseTier.Local) &&
                 _scribeFactory != null)
             {
-                _activeScribe = _scribeFactory();
-                if (_activeScribe != null)
+                var scribe = _activeScribe = _scribeFactory();
+                if (scribe != null)
                 {
                     var osLang = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
                     var scribeLang = ResolveScribeLanguage(_settings.Language, osLang);
@@ -692,9 +692,9 @@ public class RecordingController : IHotkeyCallback
                     // fails the field is cleared and the batch path is used at stop time.
                     _ = Task.Run(async () =>
                     {
-                        // The connect task reads the field when it runs, after it was assigned
-                        // above.
-                        var connected = await _activeScribe.ConnectAsync(
+                        // The connect task works on the session made above, even when a cancel or
+                        // the next recording has replaced the field by the time it runs.
+                        var connected = await scribe.ConnectAsync(
                             scribeLang,
                             _inputContext?.AppName ?? _targetWindowTitle,
                             _inputContext?.Placeholder,
@@ -705,8 +705,8 @@ public class RecordingController : IHotkeyCallback
                         if (!connected)
                         {
                             Log.Information("[PIPE] Scribe connect failed, will use batch");
-                            _activeScribe?.Dispose();
-                            _activeScribe = null;
+                            scribe.Dispose();
+                            Interlocked.CompareExchange(ref _activeScribe, null, scribe);
                         }
                     });
                 }
@@ -746,6 +746,7 @@ public class RecordingController : IHotkeyCallback
         {
             _activeScribe?.Dispose();
             _activeScribe = null;
+            RecordingPill.Hide();
             SetState(RecordingState.Idle);
             OnError?.Invoke("No audio recorded");
             return;
@@ -776,7 +777,9 @@ public class RecordingController : IHotkeyCallback
         try
         {
             // ── Scribe WebSocket path (DICT-4) ──
-            var scribe = _activeScribe;
+            // Disposed when this run ends as well, so a session that had not connected by the stop,
+            // or whose commit threw, is not left open.
+            using var scribe = _activeScribe;
             Log.Debug("[PIPE] Scribe state at commit: instance={HasInstance} connected={IsConnected}",
                 scribe != null, scribe?.IsConnected);
             // A realtime result, when present, is used instead of the local-first and batch paths
@@ -1107,7 +1110,7 @@ public class RecordingController : IHotkeyCallback
                     DateTime.UtcNow, recordingDuration,
                     t_transcribeMs, t_formatMs, (int)pipelineSw.ElapsedMilliseconds,
                     result.Provider, Success: true,
-                    Translated: translationSucceeded,
+                    Translated: translationAttempted,
                     SourceLanguage: detectedLanguage,
                     TargetLanguage: translationAttempted ? effectiveOutputLanguage : null,
                     TranslateEngine: translationSucceeded ? result.Provider : null));
