@@ -124,7 +124,8 @@ public class TordedexHotkeyManager : IDisposable
 
     public void Dispose()
     {
-        // Only the toggle hotkey is removed here. The Escape hotkey has its own unregister method.
+        // Both hotkeys are removed, so a registered Escape does not outlive the manager.
         Unregister();
+        UnregisterCancelHotkey();
     }
 }

@@ -132,7 +132,11 @@ public class CrashReporter
                 .FirstOrDefault();
             if (newest == null) return "";
 
-            var all = File.ReadAllLines(newest.FullName);
+            // Opened to share writing, since the logger keeps the current file open.
+            using var stream = new FileStream(newest.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            using var reader = new StreamReader(stream);
+            var all = new List<string>();
+            while (reader.ReadLine() is { } line) all.Add(line);
             // TakeLast keeps the whole file when it has fewer lines than requested; lines are
             // joined with "\n" whatever the file used.
             return string.Join("\n", all.TakeLast(lines));
