@@ -1,9 +1,9 @@
+using System.Text.Json.Serialization;
+
 namespace Tordedex.Services
 {
-    using global::System.Text.Json.Serialization;
-
-    [JsonSerializable(typeof(global::Tordedex.Services.SettingsData))]
-    internal partial class SettingsJsonContext : global::System.Text.Json.Serialization.JsonSerializerContext
+    [JsonSerializable(typeof(SettingsData))]
+    internal partial class SettingsJsonContext : JsonSerializerContext
     {
     }
 }
