@@ -15,7 +15,7 @@ public class TordedexHotkeyManager : IDisposable
     // Escape cancels an in-progress recording without transcribing. Kept separate from the main
     // toggle hotkey so users who bind a modifier combo don't have to use Escape as part of it.
     private const string CancelHotkeyName = "TordedexCancel";
-    private System.Action? _cancelCallback;
+    private Action? _cancelCallback;
     private bool _cancelRegistered;
 
     public bool IsRegistered => _registered;
@@ -64,7 +64,7 @@ public class TordedexHotkeyManager : IDisposable
         Log.Information("[HOTKEY] Unregistered");
     }
 
-    public void RegisterCancelHotkey(System.Action callback)
+    public void RegisterCancelHotkey(Action callback)
     {
         // A repeat call while registered returns early and keeps the first callback, not the one
         // passed in now.

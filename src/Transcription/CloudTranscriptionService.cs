@@ -217,7 +217,7 @@ public class CloudTranscriptionService : ITranscriptionService
                                 LastQuotaWordsLimit = wl.GetInt32();
                         }
                     }
-                    catch (System.Text.Json.JsonException) { }
+                    catch (JsonException) { }
                 }
                 Log.Warning("[CLOUD] Transcription failed: {Status} {Body}", response.StatusCode, errorBody);
                 return null;

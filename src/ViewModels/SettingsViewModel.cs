@@ -887,10 +887,10 @@ public partial class SettingsViewModel : ObservableObject
             var code = LanguageDisplayToCode(SelectedLanguage);
             // In auto-detect mode, the current culture's two-letter language stands in for the
             // spoken language when choosing between the Parakeet and Whisper cards.
-            var two = code.Equals("auto", StringComparison.OrdinalIgnoreCase)
+            var twoLetterCode = code.Equals("auto", StringComparison.OrdinalIgnoreCase)
                 ? System.Globalization.CultureInfo.CurrentCulture.TwoLetterISOLanguageName
                 : code;
-            return LocalTranscriptionRouter.ParakeetSupported.Contains(two);
+            return LocalTranscriptionRouter.ParakeetSupported.Contains(twoLetterCode);
         }
     }
 
@@ -966,7 +966,7 @@ public partial class SettingsViewModel : ObservableObject
         // model is on disk before the download check below.
         _modelManager.RefreshState();
 
-        Serilog.Log.Information("[SETTINGS] Whisper model changed to {Model}", value);
+        Log.Information("[SETTINGS] Whisper model changed to {Model}", value);
 
         // If the new model isn't on disk yet, kick off the download.
         if (_modelManager.State == WhisperModelState.NotDownloaded)
@@ -974,7 +974,7 @@ public partial class SettingsViewModel : ObservableObject
             _ = Task.Run(async () =>
             {
                 try { await _modelManager.DownloadAsync(); }
-                catch (Exception ex) { Serilog.Log.Warning(ex, "[MODEL] Download on switch failed"); }
+                catch (Exception ex) { Log.Warning(ex, "[MODEL] Download on switch failed"); }
             });
         }
     }
