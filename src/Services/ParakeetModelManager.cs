@@ -41,10 +41,10 @@ public class ParakeetModelManager
     public static ParakeetModelManager Shared => _instance.Value;
 
     private readonly string _modelDir;
-    private readonly System.Func<HttpClient> _httpClientFactory;
+    private readonly Func<HttpClient> _httpClientFactory;
     private CancellationTokenSource? _downloadCts;
 
-    public event System.Action? StateChanged;
+    public event Action? StateChanged;
 
     public ParakeetModelState State { get; private set; } = ParakeetModelState.NotDownloaded;
     public double DownloadProgress { get; private set; }
@@ -55,14 +55,14 @@ public class ParakeetModelManager
     /// Pre-stage size hint shown to the user (compressed bundle size).
     public long ApproxBundleSizeBytes => 650_000_000;
 
-    public ParakeetModelManager(string modelDir, System.Func<HttpClient>? httpClientFactory = null)
+    public ParakeetModelManager(string modelDir, Func<HttpClient>? httpClientFactory = null)
     {
         _modelDir = modelDir;
         // The timeout is infinite because the bundle is roughly 650 MB. Only the cancellation
         // token stops a stalled transfer.
         _httpClientFactory = httpClientFactory ?? (() => new HttpClient
         {
-            Timeout = System.Threading.Timeout.InfiniteTimeSpan,
+            Timeout = Timeout.InfiniteTimeSpan,
         });
         Directory.CreateDirectory(_modelDir);
         RefreshState();
@@ -70,7 +70,7 @@ public class ParakeetModelManager
 
     private static string DefaultModelDir()
     {
-        var home = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
+        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         return Path.Combine(home, ".tordedex", "models", "parakeet-tdt-v3-int8");
     }
 
@@ -150,7 +150,7 @@ public class ParakeetModelManager
             // The whole archive is hashed before extraction, so nothing from a mismatched bundle
             // reaches the model directory.
             var shaHex = await ComputeSha256Async(tarPath, _downloadCts.Token);
-            if (!shaHex.Equals(manifest.BundleSha256, System.StringComparison.OrdinalIgnoreCase))
+            if (!shaHex.Equals(manifest.BundleSha256, StringComparison.OrdinalIgnoreCase))
             {
                 TryDelete(tarPath);
                 State = ParakeetModelState.Failed;
@@ -181,7 +181,7 @@ public class ParakeetModelManager
                     return;
                 }
                 var fileSha = await ComputeSha256Async(dest, _downloadCts.Token);
-                if (!fileSha.Equals(entry.Sha256, System.StringComparison.OrdinalIgnoreCase))
+                if (!fileSha.Equals(entry.Sha256, StringComparison.OrdinalIgnoreCase))
                 {
                     State = ParakeetModelState.Failed;
                     LastError = $"File sha256 mismatch: {entry.Name}";
@@ -208,7 +208,7 @@ public class ParakeetModelManager
             DownloadProgress = 0;
             Log.Information("[PARAKEET-MODEL] Download cancelled");
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             // Other failures remove the temp file and, from the verifying step on, the model files,
             // so a partial extraction cannot make RefreshState report Ready.
@@ -244,7 +244,7 @@ public class ParakeetModelManager
             Log.Information("[PARAKEET-MODEL] Deleted");
             StateChanged?.Invoke();
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             LastError = ex.Message;
             Log.Warning(ex, "[PARAKEET-MODEL] Delete failed");
@@ -277,7 +277,7 @@ public class ParakeetModelManager
         var hash = await sha.ComputeHashAsync(stream, ct);
         // Returns 64 lowercase hex characters. Callers still compare case-insensitively against
         // manifest values.
-        return System.Convert.ToHexString(hash).ToLowerInvariant();
+        return Convert.ToHexString(hash).ToLowerInvariant();
     }
 
     /// Extract `tar.gz` into `destDir`. Pure managed code, no new NuGets.
@@ -298,10 +298,9 @@ public class ParakeetModelManager
             {
                 continue;
             }
-            var rawName = entry.Name;
             // Any directory part of the entry name is dropped, so every file lands directly in
             // destDir. If two entries share a basename, the later one wins.
-            var basename = Path.GetFileName(rawName);
+            var basename = Path.GetFileName(entry.Name);
             if (string.IsNullOrEmpty(basename)) continue;
 
             var destPath = Path.Combine(destDir, basename);
