@@ -53,9 +53,7 @@ public static class AudioInputSignalProbe
             capture.DataAvailable += (_, e) =>
             {
                 if (e.BytesRecorded == 0) return;
-                var buffer = e.Buffer;
-                var bytesRecorded = e.BytesRecorded;
-                float batchPeak = ComputePeak(buffer, bytesRecorded, format);
+                float batchPeak = ComputePeak(e.Buffer, e.BytesRecorded, format);
                 lock (peakLock)
                 {
                     if (batchPeak > peak) peak = batchPeak;
@@ -74,9 +72,7 @@ public static class AudioInputSignalProbe
             // is returned either way.
             stoppedEvent.Wait(TimeSpan.FromSeconds(1));
 
-            float result;
-            lock (peakLock) result = peak;
-            return result;
+            lock (peakLock) return peak;
         }
         catch (Exception ex)
         {

@@ -99,7 +99,7 @@ public class LocalFormatModelManager
                 var buffer = new byte[81920];
                 long total = 0;
                 int read;
-                while ((read = await src.ReadAsync(new Memory<byte>(buffer), _cts.Token)) > 0)
+                while ((read = await src.ReadAsync(buffer, _cts.Token)) > 0)
                 {
                     await dst.WriteAsync(new ReadOnlyMemory<byte>(buffer, 0, read), _cts.Token);
                     total += read;

@@ -38,7 +38,7 @@ public class LocalTranscriptionService : ITranscriptionService, IDisposable
     {
         // 16 kHz mono 16-bit is 32000 bytes per second; a 10 s clip (320000 bytes) gives 5 + 20 =
         // 25 s, and anything under 2.5 s hits the 10 s floor.
-        var duration = (double)wavBytes / 32000.0;
+        var duration = wavBytes / 32000.0;
         var seconds = Math.Clamp(5.0 + duration * 2.0, 10.0, 45.0);
         return TimeSpan.FromSeconds(seconds);
     }
@@ -190,7 +190,7 @@ public class LocalTranscriptionService : ITranscriptionService, IDisposable
 
             var buildSw = Stopwatch.StartNew();
             var builder = _factory.CreateBuilder()
-                .WithLanguage(language == "auto" ? "auto" : language)
+                .WithLanguage(language)
                 .WithNoContext() // dictation utterances are short/independent — no state carry-over
                 .WithThreads(Environment.ProcessorCount);
             // Greedy sampling: fixed single decode path.
