@@ -43,7 +43,7 @@ public class OllamaService
     /// True for 14 minutes after the last successful warm-up or format call; DateTime.MinValue
     /// makes it false until then.
     /// </summary>
-    private bool _modelWarm => DateTime.UtcNow - _lastWarmAt < WarmTtl;
+    private bool IsModelWarm => DateTime.UtcNow - _lastWarmAt < WarmTtl;
 
     private OllamaService()
     {
@@ -507,7 +507,7 @@ public class OllamaService
     public async Task WarmUpModelAsync()
     {
         // Skip if model is known-warm (< 14 min since last real request keeps it hot per keep_alive 15m)
-        if (_modelWarm) return;
+        if (IsModelWarm) return;
 
         try
         {
@@ -823,9 +823,9 @@ HARD RULES:
         }
         catch (OperationCanceledException)
         {
-            // Timeout here is reported through the linked token; the _modelWarm value helps tell a
+            // Timeout here is reported through the linked token; the IsModelWarm value helps tell a
             // cold-load delay from a slow generation.
-            Log.Warning("[OLLAMA] Format timed out after 10s (warm={Warm})", _modelWarm);
+            Log.Warning("[OLLAMA] Format timed out after 10s (warm={Warm})", IsModelWarm);
             return null;
         }
         catch (Exception ex)
