@@ -673,7 +673,7 @@ public class RecordingController : IHotkeyCallback
             if (_settings.FastFormatterEnabled)
                 _ = Task.Run(() => FormatChain.Shared.WarmUp());
 
-            // Start Scribe realtime session for cloud mode (DICT-4)
+            // Start Scribe realtime session for cloud mode
             if (_settings.TranscriptionMode == "cloud" &&
                 (IsTestMode || _license?.CurrentTier != LicenseTier.Local) &&
                 _scribeFactory != null)
@@ -776,7 +776,7 @@ public class RecordingController : IHotkeyCallback
 
         try
         {
-            // ── Scribe WebSocket path (DICT-4) ──
+            // ── Scribe WebSocket path ──
             // Disposed when this run ends as well, so a session that had not connected by the stop,
             // or whose commit threw, is not left open.
             using var scribe = _activeScribe;
@@ -795,7 +795,7 @@ public class RecordingController : IHotkeyCallback
                 _activeScribe = null;
             }
 
-            // Resolve effective language for transcription (see LanguageHelper + ResolveLanguage).
+            // Resolve effective language for transcription (see ResolveLanguage).
             // Short clips (< 3s) on Auto defer to the OS system locale because Whisper's LID
             // is physically unreliable on that little audio. Explicit user pick always wins.
             var osIsoLang = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
@@ -963,7 +963,7 @@ public class RecordingController : IHotkeyCallback
             // LLM formatter chain — only when the toggle is on, the text is long enough to
             // benefit, and the transcription wasn't already formatted.
             //
-            // v0.8.21 format chain:
+            // Format chain:
             //   LOCAL + English       → FormatChain.Shared fast formatter, then Ollama if it produced nothing
             //   LOCAL + non-English   → skip fast-format, Ollama only (heuristics are English-only)
             //   CLOUD + any language  → Groq LLM (native for any Whisper-supported language)
@@ -1000,7 +1000,7 @@ public class RecordingController : IHotkeyCallback
 
                 // (2) Cloud LLM attempt — outside local mode only. Language + OutputLanguage
                 //     thread through so Groq can translate and replace filler in the target
-                //     language (v0.8.24 Pro).
+                //     language (Pro).
                 if (formatted == null && !isLocalMode && _transcription is CloudTranscriptionService cloudSvc)
                 {
                     formatted = await cloudSvc.FormatAsync(
@@ -1030,8 +1030,8 @@ public class RecordingController : IHotkeyCallback
                     }
                 }
 
-                // (5) Local Ollama — always attempted when Local Enhanced is on and nothing else
-                //     has produced a result. In v0.8.21, Ollama is the LAST resort for English
+                // (4) Local Ollama — always attempted when Local Enhanced is on and nothing else
+                //     has produced a result. Ollama is the LAST resort for English
                 //     (fast ladder already ran) but the PRIMARY formatter for non-English.
                 if (formatted == null && _settings.LocalEnhancedEnabled)
                 {
@@ -1103,7 +1103,7 @@ public class RecordingController : IHotkeyCallback
                 // The usage refresh is fire-and-forget so insertion is not delayed by the network.
                 _ = Task.Run(() => _license?.RefreshUsageAsync() ?? Task.CompletedTask);
 
-                // v0.8.24 metrics ring buffer: one sample per completed recording. Only the
+                // Metrics ring buffer: one sample per completed recording. Only the
                 // success-all-the-way path reaches here — early-exit branches (no text, low
                 // audio, hallucination filter) skip metric capture by design.
                 _metrics?.Record(new MetricEntry(
